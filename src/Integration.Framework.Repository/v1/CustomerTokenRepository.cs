@@ -1,0 +1,89 @@
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using GARVANIA.Shared.Interfaces;
+
+namespace ZENNOVEL.Repositories;
+
+public class CustomerTokenRepository
+{
+    private const string CollectionName = "customer_tokens";
+    private const string DatabaseName = "integration";
+
+    private readonly IMongoCollection<v1.Collections.Customers.Entities.TokensEntity> _collection;
+    private readonly string _lid;
+
+    public CustomerTokenRepository(string lid, IMongoClient client)
+    {
+        _lid = lid;
+        var database = client.GetDatabase(DatabaseName);
+        _collection = database.GetCollection<v1.Collections.Customers.Entities.TokensEntity>(CollectionName);
+    }
+
+    public bool IsValidLid(bool full)
+    {
+        if (full) return _collection.Find(FilterHeaderDefinition()).AnyAsync().Result;
+
+        var filter = Builders<v1.Collections.Customers.Entities.TokensEntity>.Filter.Regex(
+            "Lid", new BsonRegularExpression($"^{Regex.Escape(_lid.Substring(0, 18))}", "i")
+        );
+
+        return _collection.Find(filter).AnyAsync().Result;
+    }
+
+    public async Task<TToken> GetTokenAsync<TToken>() where TToken : IToken
+    {
+        var filter = FilterHeaderDefinition();
+
+        var document = await _collection.Find(filter).FirstOrDefaultAsync();
+        if (document is null)
+            return default;
+
+        var prop = typeof(v1.Collections.Customers.Entities.TokensEntity).GetProperties()
+            .FirstOrDefault(p => typeof(TToken).IsAssignableFrom(p.PropertyType));
+
+        if (prop is null)
+            return default;
+
+        return (TToken)prop.GetValue(document);
+    }
+
+    public async Task<bool> SaveTokenAsync<TToken>(TToken token) where TToken : IToken
+    {
+        var filter = FilterHeaderDefinition();
+
+        var entity = await _collection.Find(filter).FirstOrDefaultAsync();
+        if (entity is not null)
+            entity.Updated = DateTimeOffset.UtcNow;
+        else
+            entity = new v1.Collections.Customers.Entities.TokensEntity { Lid = _lid };
+
+
+        var prop = typeof(v1.Collections.Customers.Entities.TokensEntity)
+            .GetProperties()
+            .FirstOrDefault(p => typeof(TToken).IsAssignableFrom(p.PropertyType));
+
+        if (prop is null)
+            return false;
+
+        prop.SetValue(entity, token);
+
+        var update = await _collection.ReplaceOneAsync(
+            filter,
+            entity,
+            new ReplaceOptions { IsUpsert = true }
+        );
+
+        return update is { IsAcknowledged: true } and ({ ModifiedCount: > 0 } or { UpsertedId: not null });
+    }
+
+    private FilterDefinition<v1.Collections.Customers.Entities.TokensEntity> FilterHeaderDefinition()
+    {
+        var filter =
+            Builders<v1.Collections.Customers.Entities.TokensEntity>.Filter.Eq(x => x.Lid, _lid);
+
+        return filter;
+    }
+}

@@ -1,0 +1,5 @@
+using Module.DB.Mongo.Models;
+
+namespace ZENNOVEL;
+
+public class MongoDbSettings : LoginData;
