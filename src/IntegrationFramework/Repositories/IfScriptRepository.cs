@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Core.Interfaces;
-using Core.Requests.Scripts;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ZENNOVEL.v1.Collections.IntegrationFramework.Entities;

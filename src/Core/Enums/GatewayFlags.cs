@@ -1,0 +1,8 @@
+namespace Core.Enums;
+
+[Flags]
+public enum GatewayFlags
+{
+    NONE = 0,
+    OnyxGateway = 1
+}

@@ -1,0 +1,7 @@
+namespace Core.Enums;
+
+public enum LogMessage
+{
+    Debug,
+    Information
+}

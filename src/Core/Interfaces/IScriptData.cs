@@ -1,0 +1,7 @@
+namespace Core.Interfaces;
+
+public interface IScriptData
+{
+    string Gid { get; }
+    string Script { get; }
+}

@@ -1,0 +1,3 @@
+namespace GARVANIA.Shared.Interfaces;
+
+public interface IWaveToken : IToken;

@@ -1,0 +1,6 @@
+namespace Module.DB.Mongo.Models;
+
+public class LoginData
+{
+    public string ConnectionString { get; set; }
+}
