@@ -64,6 +64,7 @@ namespace ZENNOVEL.Repositories
                 Parameters = script.Parameters,
                 PageSize = script.PageSize,
                 Persist = script.Persist,
+                Completed = false,
                 ScriptFlags = GatewayFlags.OnyxGateway
             };
 
