@@ -265,6 +265,7 @@ public class Server
         return operators.All(o => o.Name switch
         {
             "$ne" => !Equal(field, o.Value),
+            "$in" => o.Value.AsBsonArray.Any(v => Equal(field, v)),
             "$bitsAnySet" => field is { IsNumeric: true } && (field.ToInt64() & o.Value.ToInt64()) != 0,
             _ => throw new NotSupportedException($"unknown operator: {o.Name}")
         });

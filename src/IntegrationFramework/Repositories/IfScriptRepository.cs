@@ -120,7 +120,7 @@ public class IfScriptRepository
         if (scripts == null)
             return [];
         
-        await _collection.UpdateManyAsync(filter, df);
+        await _collection.UpdateManyAsync(filter & Builders<ScriptEntity>.Filter.In(x => x.Id, scripts.Select(x => x.Id)), df);
         
         return scripts.ToArray();
     }
@@ -175,7 +175,7 @@ public class IfScriptRepository
                                               ScriptEntity.CreateLogMessage(LogMessage.Debug,
                                                   "Script sent for processing"));
 
-        _collection.UpdateMany(filter, update);
+        _collection.UpdateMany(filter & Builders<ScriptEntity>.Filter.In(x => x.Id, scripts.Select(x => x.Id)), update);
       
         return scripts;
     }

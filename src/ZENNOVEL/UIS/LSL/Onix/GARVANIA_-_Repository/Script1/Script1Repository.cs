@@ -49,7 +49,7 @@ namespace ZENNOVEL.Repositories
                 return new Publish
                 {
                     Id = "",
-                    IsPublished = true,
+                    IsPublished = false,
                     Overwritten = false,
                     Message = "Script is empty",
                     Error = true
@@ -138,7 +138,7 @@ namespace ZENNOVEL.Repositories
 
         public async Task<IScriptDataResult?> Result(GatewayFlags gateway)
         {
-            var filter = FilterHeaderDefinition() & Builders<ScriptEntityObsolete>.Filter.Ne(x => x.ScriptFlags, gateway);
+            var filter = FilterHeaderDefinition() & Builders<ScriptEntityObsolete>.Filter.Eq(x => x.ScriptFlags, gateway);
             filter &= Builders<ScriptEntityObsolete>.Filter.Ne(x => x.Result, null);
 
             var update = UpdateScriptDefinition(LogMessage.Information, "Publish data requested and complete").Set(e => e.Completed, true);
@@ -176,7 +176,7 @@ namespace ZENNOVEL.Repositories
             entity.MessageLog = entity.MessageLog.TakeLast(10).ToList();
             entity.Updated = DateTime.UtcNow;
 
-            if (entity.Parameters != null)
+            if (parameters != null)
             {
                 entity.Parameters = parameters;
             }
