@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using GARVANIA.Shared.Interfaces;
+using ZENNOVEL.v1.Collections.Customers.Entities;
 
 namespace ZENNOVEL.Repositories;
 
@@ -12,21 +13,21 @@ public class CustomerTokenRepository
     private const string CollectionName = "customer_tokens";
     private const string DatabaseName = "integration";
 
-    private readonly IMongoCollection<v1.Collections.Customers.Entities.TokensEntity> _collection;
+    private readonly IMongoCollection<TokensEntity> _collection;
     private readonly string _lid;
 
     public CustomerTokenRepository(string lid, IMongoClient client)
     {
         _lid = lid;
         var database = client.GetDatabase(DatabaseName);
-        _collection = database.GetCollection<v1.Collections.Customers.Entities.TokensEntity>(CollectionName);
+        _collection = database.GetCollection<TokensEntity>(CollectionName);
     }
 
     public bool IsValidLid(bool full)
     {
         if (full) return _collection.Find(FilterHeaderDefinition()).AnyAsync().Result;
 
-        var filter = Builders<v1.Collections.Customers.Entities.TokensEntity>.Filter.Regex(
+        var filter = Builders<TokensEntity>.Filter.Regex(
             "Lid", new BsonRegularExpression($"^{Regex.Escape(_lid.Substring(0, 18))}", "i")
         );
 
@@ -41,7 +42,7 @@ public class CustomerTokenRepository
         if (document is null)
             return default;
 
-        var prop = typeof(v1.Collections.Customers.Entities.TokensEntity).GetProperties()
+        var prop = typeof(TokensEntity).GetProperties()
             .FirstOrDefault(p => typeof(TToken).IsAssignableFrom(p.PropertyType));
 
         if (prop is null)
@@ -58,10 +59,10 @@ public class CustomerTokenRepository
         if (entity is not null)
             entity.Updated = DateTimeOffset.UtcNow;
         else
-            entity = new v1.Collections.Customers.Entities.TokensEntity { Lid = _lid };
+            entity = new TokensEntity { Lid = _lid };
 
 
-        var prop = typeof(v1.Collections.Customers.Entities.TokensEntity)
+        var prop = typeof(TokensEntity)
             .GetProperties()
             .FirstOrDefault(p => typeof(TToken).IsAssignableFrom(p.PropertyType));
 
@@ -79,11 +80,8 @@ public class CustomerTokenRepository
         return update is { IsAcknowledged: true } and ({ ModifiedCount: > 0 } or { UpsertedId: not null });
     }
 
-    private FilterDefinition<v1.Collections.Customers.Entities.TokensEntity> FilterHeaderDefinition()
+    private FilterDefinition<TokensEntity> FilterHeaderDefinition()
     {
-        var filter =
-            Builders<v1.Collections.Customers.Entities.TokensEntity>.Filter.Eq(x => x.Lid, _lid);
-
-        return filter;
+        return Builders<TokensEntity>.Filter.Eq(x => x.Lid, _lid);
     }
 }

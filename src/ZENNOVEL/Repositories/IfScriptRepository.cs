@@ -101,9 +101,7 @@ public class IfScriptRepository
     {
         var filter = FilterHeaderDefinition(gid);
         
-        var response= await _collection.Find(filter).FirstOrDefaultAsync();
-        
-        return response;
+        return await _collection.Find(filter).FirstOrDefaultAsync();
     }
     
     public async Task<IScriptDataResult[]> Result(GatewayFlags scriptFlags)

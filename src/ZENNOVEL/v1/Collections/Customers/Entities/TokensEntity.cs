@@ -1,10 +1,11 @@
 using Module.DB.Mongo;
+using ZENNOVEL.v1.Collections.Customers.Models;
 
 namespace ZENNOVEL.v1.Collections.Customers.Entities;
 
 public class TokensEntity : Bson
 {
-    public v1.Collections.Customers.Models.ShopifyTokenModel ShopifyToken { get; set; }
-    public v1.Collections.Customers.Models.WaveTokenModel WaveToken { get; set; }
-    public v1.Collections.Customers.Models.SboDiTokenModel SboDiToken { get; set; }
+    public ShopifyTokenModel ShopifyToken { get; set; }
+    public WaveTokenModel WaveToken { get; set; }
+    public SboDiTokenModel SboDiToken { get; set; }
 }
