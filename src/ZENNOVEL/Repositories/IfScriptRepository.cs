@@ -145,10 +145,10 @@ public class IfScriptRepository
             return null;
         }
         
-        var dh = UpdateScriptDefinition(LogMessage.Debug, "Publish data requested and complete")
+        var update = UpdateScriptDefinition(LogMessage.Debug, "Publish data requested and complete")
                  .Set(e => e.Completed, true);
         
-        await _collection.UpdateOneAsync(filter, dh);
+        await _collection.UpdateOneAsync(filter, update);
 
         return entity;
     }

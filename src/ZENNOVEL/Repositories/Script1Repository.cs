@@ -92,8 +92,8 @@ namespace ZENNOVEL.Repositories
                 .Set(e => e.Error, script.Error)
                 .Set(e => e.ErrorMessage, script.ErrorMessage);
 
-            var i = await _collection.UpdateOneAsync(filter, update);
-            return i.ModifiedCount > 0;
+            var result = await _collection.UpdateOneAsync(filter, update);
+            return result.ModifiedCount > 0;
         }
 
         public async Task<IScriptDataResult?> Result(string gid)
@@ -128,11 +128,10 @@ namespace ZENNOVEL.Repositories
 
             var update = Builders<ScriptEntityObsolete>.Update
                 .Set(doc => doc.Updated, DateTime.UtcNow)
-                .Push(doc => doc.MessageLog, ScriptEntityObsolete.CreateLogMessage(LogMessage.Information, $"Script sent for processing"));
+                .Push(doc => doc.MessageLog, ScriptEntityObsolete.CreateLogMessage(LogMessage.Information, "Script sent for processing"));
             _collection.UpdateMany(filter, update);
 
-            var result = _collection.Find(filter).ToList();
-            return result.ToArray();
+            return _collection.Find(filter).ToList().ToArray();
         }
 
 
